@@ -21,9 +21,10 @@ internal static class LauncherRecovery
         var baseAddress = ConfigurationManager.AppSettings["RecoveryBaseAddress"];
         if (string.IsNullOrEmpty(baseAddress)) baseAddress = DefaultBaseAddress;
         Directory.CreateDirectory(destination);
-        var path = Path.GetFullPath(Path.Combine(destination, "JalsaLinLauncher-" + version + ".exe"));
+        var name = "JalsaLinLauncher-" + version + ".exe";
+        var path = Path.GetFullPath(Path.Combine(destination, name));
         using (var client = new WebClient())
-            await client.DownloadFileTaskAsync(new Uri(new Uri(baseAddress), "JalsaLinLauncher-" + version + ".exe"), path);
+            await client.DownloadFileTaskAsync(new Uri(new Uri(baseAddress), name), path);
         return path;
     }
 }

@@ -59,15 +59,13 @@ namespace Microsoft.Web.WebView2.Core
 {
     using Microsoft.Web.WebView2.WinForms;
 
-    public enum CoreWebView2PermissionKind { UnknownPermission, Microphone, Camera, Geolocation, Notifications }
+    public enum CoreWebView2PermissionKind { Microphone, Notifications }
 
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { AdditionalBrowserArguments = additionalBrowserArguments; }
-
-        public string AdditionalBrowserArguments { get; private set; }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { }
     }
 
     public class CoreWebView2Environment
