@@ -121,7 +121,7 @@ public sealed class LauncherTests : IDisposable
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(input, new object[] { new KeyEventArgs(Keys.Enter) });
     }
 
-    private static string ErrorLog() { return File.ReadAllText(Path.Combine(LocalData, "JalsaLin", "logs", "launcher-error.log")); }
+    private static string Log(string name) { return Path.Combine(LocalData, "JalsaLin", "logs", name); }
 
     [Fact]
     public void WindowFitsTheWorkArea()
@@ -137,7 +137,7 @@ public sealed class LauncherTests : IDisposable
     {
         StartPage();
         Assert.True(File.Exists(Path.Combine(root, "runtime-port.json")));
-        Assert.Contains("service listening on", File.ReadAllText(Path.Combine(LocalData, "JalsaLin", "logs", "launcher-backend.log")));
+        Assert.Contains("service listening on", File.ReadAllText(Log("launcher-backend.log")));
     }
 
     [Fact]
@@ -232,7 +232,7 @@ public sealed class LauncherTests : IDisposable
     private Button Repair() { return All(form).OfType<Button>().Single(b => b.Text.Length > 0); }
 
     [Fact]
-    public void RepairDownloadsAndStartsTheInstaller()
+    public void RepairDownloadsTheInstaller()
     {
         var installer = Path.Combine(LocalData, "JalsaLin", "update", "native-repair", "JalsaLinLauncher-" + Version + ".exe");
         File.Delete(installer);
@@ -279,10 +279,10 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void UpdateStartWithAnotherServiceVersionFails()
     {
-        File.Delete(Path.Combine(LocalData, "JalsaLin", "logs", "launcher-error.log"));
+        File.Delete(Log("launcher-error.log"));
         using (var launcher = StartUpdate("0.0.0"))
         {
-            try { Until(() => File.Exists(Path.Combine(LocalData, "JalsaLin", "logs", "launcher-error.log")) && ErrorLog().Contains("Версия локального сервиса не совпадает с версией лаунчера.")); }
+            try { Until(() => File.Exists(Log("launcher-error.log")) && File.ReadAllText(Log("launcher-error.log")).Contains("Версия локального сервиса не совпадает с версией лаунчера.")); }
             finally { launcher.Kill(); }
         }
     }
