@@ -221,7 +221,7 @@ public sealed class LauncherTests : IDisposable
         listener.BeginGetContext(result =>
         {
             var context = listener.EndGetContext(result);
-            var body = new byte[] { 77, 90 };
+            var body = File.ReadAllBytes(typeof(LauncherTests).Assembly.Location);
             context.Response.StatusCode = found && context.Request.Url.AbsolutePath == "/stable/JalsaLinLauncher-" + Version + ".exe" ? 200 : 404;
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
@@ -232,7 +232,7 @@ public sealed class LauncherTests : IDisposable
     private Button Repair() { return All(form).OfType<Button>().Single(b => b.Text.Length > 0); }
 
     [Fact]
-    public void RepairDownloadsTheInstaller()
+    public void RepairDownloadsAndStartsTheInstaller()
     {
         var installer = Path.Combine(LocalData, "JalsaLin", "update", "native-repair", "JalsaLinLauncher-" + Version + ".exe");
         File.Delete(installer);
@@ -241,11 +241,12 @@ public sealed class LauncherTests : IDisposable
         using (Serve(true))
         {
             Repair().PerformClick();
-            // On Windows the installer starts and the form closes; Mono cannot start the
-            // downloaded file and shows the error with the retry button.
-            Until(() => form.IsDisposed || Repair().Enabled);
+            Until(() => form.IsDisposed);
         }
-        Assert.Equal(new byte[] { 77, 90 }, File.ReadAllBytes(installer));
+        // The installer served is this test assembly, whose Main records its arguments.
+        Until(() => File.Exists(Path.Combine(root, "installer-args")));
+        Assert.Equal("/NORESTART /DIR=" + root, File.ReadAllText(Path.Combine(root, "installer-args")));
+        Assert.True(File.Exists(installer));
     }
 
     [Fact]
@@ -308,5 +309,14 @@ public sealed class LauncherTests : IDisposable
             finally { launcher.Kill(); }
         }
         Assert.Equal("ready", File.ReadAllText(state));
+    }
+}
+
+/// <summary>Stands in for the installer the repair test serves: records its arguments in the folder that /DIR names.</summary>
+internal static class InstallerStandIn
+{
+    private static void Main(string[] args)
+    {
+        File.WriteAllText(Path.Combine(args[1].Substring("/DIR=".Length), "installer-args"), string.Join(" ", args));
     }
 }
