@@ -243,9 +243,10 @@ public sealed class LauncherTests : IDisposable
             Repair().PerformClick();
             Until(() => form.IsDisposed);
         }
-        // The installer served is this test assembly, whose Main records its arguments.
-        Until(() => File.Exists(Path.Combine(root, "installer-args")));
-        Assert.Equal("/NORESTART /DIR=" + root, File.ReadAllText(Path.Combine(root, "installer-args")));
+        // The installer served is this test assembly; InstallerStandIn.Main records its arguments.
+        var arguments = Path.Combine(root, "installer-args");
+        Until(() => File.Exists(arguments));
+        Assert.Equal("/NORESTART /DIR=" + root, File.ReadAllText(arguments));
         Assert.True(File.Exists(installer));
     }
 
