@@ -14,6 +14,7 @@ internal sealed class LauncherForm : Form
     private readonly WebView2 webView;
     private System.Diagnostics.Process? backend;
     private string launcherUrl = string.Empty;
+    private readonly object backendLogLock = new object();
 
     internal LauncherForm(string rootPath)
     {
@@ -314,7 +315,8 @@ internal sealed class LauncherForm : Form
     {
         try
         {
-            File.AppendAllText(Path.Combine(root, "launcher-backend.log"), line + Environment.NewLine);
+            lock (backendLogLock)
+                File.AppendAllText(Path.Combine(root, "launcher-backend.log"), line + Environment.NewLine);
         }
         catch
         {
