@@ -321,11 +321,11 @@ internal sealed class LauncherForm : Form
                     // Captures the first http or https url after an "external" type, stopping at a
                     // quote or backslash. The next line turns JSON-escaped "\/" back into "/"
                     // before the shell opens it.
-                    var externalUrl = Regex.Match(message, "\\\"type\\\"\\s*:\\s*\\\"external\\\"[\\s\\S]*?\\\"url\\\"\\s*:\\s*\\\"(https?://[^\\\"\\\\]+)\\\"");
-                    if (externalUrl.Success)
+                    var externalMatch = Regex.Match(message, "\\\"type\\\"\\s*:\\s*\\\"external\\\"[\\s\\S]*?\\\"url\\\"\\s*:\\s*\\\"(https?://[^\\\"\\\\]+)\\\"");
+                    if (externalMatch.Success)
                     {
-                        var nextUrl = externalUrl.Groups[1].Value.Replace("\\/", "/");
-                        try { Process.Start(new ProcessStartInfo { FileName = nextUrl, UseShellExecute = true }); }
+                        var externalUrl = externalMatch.Groups[1].Value.Replace("\\/", "/");
+                        try { Process.Start(new ProcessStartInfo { FileName = externalUrl, UseShellExecute = true }); }
                         catch { }
                     }
                     else if (Regex.IsMatch(message, "\"type\"\\s*:\\s*\"telegram-recovery\""))
